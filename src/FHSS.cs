@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using FHR.Sequences;
 
 namespace FHR
 {
@@ -111,15 +112,15 @@ namespace FHR
         }
 
         /// <summary>
-        /// The index is recomputed from the current time, so a skipped firing does not
-        /// desynchronise later hops.
+        /// The index is recomputed from the current time plus the timer's offset, the instant the
+        /// timer aligns to, so a skipped firing does not desynchronise later hops.
         /// </summary>
         private void FHCallback(Object state)
         {
             // Reading the timer's Missed resets it, so the counts are added up here.
             Interlocked.Add(ref _Missed, FHSSTimer.Missed);
 
-            ulong hopIndex = TimeToIndex(DateTime.UtcNow);
+            ulong hopIndex = TimeToIndex(DateTime.UtcNow.AddTicks(FHSSTimer.Offset));
 
             Sequence.Index = hopIndex;
 

@@ -87,7 +87,7 @@ namespace FHR.RadioControls
             
             port.DataReceived += this.RXHandler;
             // Pin-change events are only hooked when PTT is not read from status frames.
-            if (txMethod != RadioControl.TXDetectMethod.FrameTX)
+            if (txMethod != RadioControl.TXDetectMethod.PollStatus)
             {
                 port.PinChanged += this.PTT_PinChanged;
             }
@@ -142,7 +142,7 @@ namespace FHR.RadioControls
 
             // In frame mode, an "IF;" query follows every retune, so the rig sends a status frame
             // that updates PTT on each hop.
-            if (TXDMethod == TXDetectMethod.FrameTX)
+            if (TXDMethod == TXDetectMethod.PollStatus)
             {
                 byte[] setFreqAcc = FrameMessage(Encoding.ASCII.GetBytes("FA"), freq);
                 byte[] readStatus = FrameMessage(Encoding.ASCII.GetBytes("IF"), new byte[0]);
