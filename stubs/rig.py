@@ -61,10 +61,10 @@ def civ(data):
 
 def kenwood(data):
     # ASCII commands ending in ';'.
+    global freq_hz
     while b";" in data:
         command, data = data.split(b";", 1)
         if command[:2] == b"FA" and len(command) == 13:
-            global freq_hz
             freq_hz = int(command[2:])
             tuned(freq_hz)
         elif command == b"IF":
