@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Threading;
 using FHR.Sequences;
 using Xunit;
@@ -23,26 +23,20 @@ namespace FHR.Tests
         {
             long offset = rxOffsetMs * TimeSpan.TicksPerMillisecond;
             RampSequence sequence = new RampSequence(1000, 1, 7);
-            List<ulong[]> hops = new List<ulong[]>();
+            ConcurrentQueue<ulong[]> hops = new ConcurrentQueue<ulong[]>();
             FHSS fhss = new FHSS(freqHz =>
             {
                 ulong index = (ulong)((DateTime.UtcNow.Ticks + offset) / Period.Ticks) % 7;
-                lock (hops)
-                {
-                    hops.Add(new ulong[] { freqHz, 1000 + index });
-                }
+                hops.Enqueue(new ulong[] { freqHz, 1000 + index });
             }, sequence, Period);
             fhss.RXOffset = offset;
             fhss.Start();
             Until(() => hops.Count >= 4);
             fhss.Stop();
 
-            lock (hops)
+            foreach (ulong[] hop in hops)
             {
-                foreach (ulong[] hop in hops)
-                {
-                    Assert.Equal(hop[1], hop[0]);
-                }
+                Assert.Equal(hop[1], hop[0]);
             }
         }
 
