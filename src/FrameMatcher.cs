@@ -32,8 +32,8 @@ namespace FHR
             for (int i = 0; i < data.Length; i++)
             {
                 T sample = data[i];
-                // On a mismatch the offset resets to 0 without retesting the current sample, so a
-                // frame that starts right after a mismatch is missed.
+                // On a mismatch the offset resets to 0 and the current sample is tested again as
+                // the first element of a new frame.
                 if (reference[offset].Contains(sample))
                 {
                     buffer[offset] = sample;
@@ -49,8 +49,11 @@ namespace FHR
                     else
                         offset++;
                 }
-                else
+                else if (offset != 0)
+                {
                     offset = 0;
+                    i--;
+                }
             }
 
             index = data.Length;

@@ -78,8 +78,19 @@ namespace FHR.Sequences
             byte[] input = new byte[vindexB.Length + key.Length];
             Array.Copy(vindexB, input, vindexB.Length);
             Array.Copy(key, 0, input, vindexB.Length, key.Length);
+            // The hash instance keeps state while it hashes, so calls from two threads take turns.
+            byte[] digest;
+            Monitor.Enter(hash);
+            try
+            {
+                digest = hash.ComputeHash(input);
+            }
+            finally
+            {
+                Monitor.Exit(hash);
+            }
             // A channel count of zero makes the modulo throw.
-            return sequence[BitConverter.ToUInt64(hash.ComputeHash(input), 0) % (UInt64)length];
+            return sequence[BitConverter.ToUInt64(digest, 0) % (UInt64)length];
         }
 
         #region ISpreadSequence Members

@@ -35,6 +35,9 @@ namespace FHR.Tests
             Assert.Equal(7, consumed);
             Assert.Equal(new byte[] { 0xFE, 0x01, 0x11, 0xFD }, frame);
             Assert.False(Matcher(f => frame = f).Match(new byte[] { 0xFE, 0x03, 0x11, 0xFD }, out consumed));
+            // The sample that breaks a partial match can itself start the next frame.
+            Assert.True(Matcher(f => frame = f).Match(new byte[] { 0xFE, 0x01, 0xFE, 0x02, 0x12, 0xFD }, out consumed));
+            Assert.Equal(new byte[] { 0xFE, 0x02, 0x12, 0xFD }, frame);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using FHR.Sequences;
 using Xunit;
 
@@ -59,6 +60,20 @@ namespace FHR.Tests
                     otherRun.Add(other[i]);
                 }
                 Assert.NotEqual(run, otherRun);
+
+                // The interlocked index lets several threads share one sequence: two call the indexer
+                // at once.
+                ulong[] parallel = new ulong[20000];
+                Task odd = Task.Factory.StartNew(() => { for (int i = 1; i < parallel.Length; i += 2) parallel[i] = first[(ulong)i]; }, TaskCreationOptions.LongRunning);
+                for (int i = 0; i < parallel.Length; i += 2)
+                {
+                    parallel[i] = first[(ulong)i];
+                }
+                odd.Wait();
+                for (int i = 0; i < parallel.Length; i++)
+                {
+                    Assert.Equal(again[(ulong)i], parallel[i]);
+                }
             }
         }
 
