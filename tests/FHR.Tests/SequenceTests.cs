@@ -41,7 +41,7 @@ namespace FHR.Tests
         }
 
         [Fact]
-        public void HashSequenceFollowsItsKeyAndPicksChannelsFromItsTable()
+        public async Task HashSequenceFollowsItsKeyAndPicksChannelsFromItsTable()
         {
             foreach (HashSequence.HashFunction function in Enum.GetValues(typeof(HashSequence.HashFunction)))
             {
@@ -69,7 +69,7 @@ namespace FHR.Tests
                 {
                     parallel[i] = first[(ulong)i];
                 }
-                odd.Wait();
+                await odd;
                 for (int i = 0; i < parallel.Length; i++)
                 {
                     Assert.Equal(again[(ulong)i], parallel[i]);
