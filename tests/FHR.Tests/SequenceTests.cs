@@ -64,7 +64,13 @@ namespace FHR.Tests
                 // The interlocked index lets several threads share one sequence: two call the indexer
                 // at once.
                 ulong[] parallel = new ulong[20000];
-                Task odd = Task.Factory.StartNew(() => { for (int i = 1; i < parallel.Length; i += 2) parallel[i] = first[(ulong)i]; }, TaskCreationOptions.LongRunning);
+                Task odd = Task.Factory.StartNew(() =>
+                {
+                    for (int i = 1; i < parallel.Length; i += 2)
+                    {
+                        parallel[i] = first[(ulong)i];
+                    }
+                }, TaskCreationOptions.LongRunning);
                 for (int i = 0; i < parallel.Length; i += 2)
                 {
                     parallel[i] = first[(ulong)i];
