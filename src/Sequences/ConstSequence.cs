@@ -49,7 +49,7 @@ namespace FHR.Sequences
             }
             set
             {
-                Thread.VolatileWrite(ref offset, ((ulong)Math.Abs((decimal)value)));
+                Thread.VolatileWrite(ref offset, value);
             }
         }
 

@@ -33,7 +33,7 @@ namespace FHR.Sequences
         /// </summary>
         public HashSequence(ulong baseHz, ulong hopHz, ulong numChans, HashFunction function, string key)
         {
-            length = (ulong)numChans;
+            length = numChans;
             sequence = new UInt64[numChans];
             index = 0;
             offset = 0;
@@ -90,7 +90,7 @@ namespace FHR.Sequences
                 Monitor.Exit(hash);
             }
             // A channel count of zero makes the modulo throw.
-            return sequence[BitConverter.ToUInt64(digest, 0) % (UInt64)length];
+            return sequence[BitConverter.ToUInt64(digest, 0) % length];
         }
 
         #region ISpreadSequence Members
@@ -99,7 +99,7 @@ namespace FHR.Sequences
         {
             // The offset is added to the index, so the same offset on both ends aligns their
             // sequences.
-            get { return IndexToFrequency((ulong)Math.Abs((decimal)i) + Thread.VolatileRead(ref offset)); }
+            get { return IndexToFrequency(i + Thread.VolatileRead(ref offset)); }
         }
 
         public ulong Index
@@ -122,7 +122,7 @@ namespace FHR.Sequences
             }
             set
             {
-                Thread.VolatileWrite(ref offset, (ulong)Math.Abs((decimal)value));
+                Thread.VolatileWrite(ref offset, value);
             }
         }
 

@@ -33,7 +33,7 @@ namespace FHR.Sequences
             get
             {
                 // Offset rotates where the pattern starts without rebuilding the table.
-                return sequence[((ulong)Math.Abs((decimal)i) + Thread.VolatileRead(ref offset)) % length];
+                return sequence[(i + Thread.VolatileRead(ref offset)) % length];
             }
         }
 
@@ -57,7 +57,7 @@ namespace FHR.Sequences
             }
             set
             {
-                Thread.VolatileWrite(ref offset, (ulong)Math.Abs((decimal)value));
+                Thread.VolatileWrite(ref offset, value);
             }
         }
 

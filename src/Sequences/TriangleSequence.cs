@@ -45,7 +45,7 @@ namespace FHR.Sequences
             get
             {
                 // Offset rotates the starting point of the triangle.
-                return sequence[((ulong)Math.Abs((decimal)i) + Thread.VolatileRead(ref offset)) % length];
+                return sequence[(i + Thread.VolatileRead(ref offset)) % length];
             }
         }
 
@@ -69,7 +69,7 @@ namespace FHR.Sequences
             }
             set
             {
-                Thread.VolatileWrite(ref offset, (ulong)Math.Abs((decimal)value));
+                Thread.VolatileWrite(ref offset, value);
             }
         }
 
