@@ -105,7 +105,7 @@ namespace FHR
         public void Stop()
         {
             run = false;
-            timer.Change(-1, -1);
+            timer.Change(Timeout.Infinite, Timeout.Infinite);
         }
 
         /// <summary>
