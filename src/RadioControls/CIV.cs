@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using FHR.RadioControls;
 using System.Threading;
 using System.IO.Ports;
 
@@ -105,13 +104,6 @@ namespace FHR.RadioControls
             Monitor.Enter(TRXQLock);
             try
             {
-                StringBuilder sb = new StringBuilder("RX data: ");
-                for (int i = 0; i < data.Length; i++)
-                {
-                    sb.AppendFormat("{0:X2} ", data[i]);
-                }
-                sb.AppendLine();
-
                 int consumed;
                 if (CurrentRX != null)
                 {
@@ -222,9 +214,7 @@ namespace FHR.RadioControls
         {
             byte[] data = EncodeFrequency(freqHz);
 
-            byte[] frame;
-
-            frame = FrameMessage(new byte[] { 0x05 }, data);
+            byte[] frame = FrameMessage(new byte[] { 0x05 }, data);
 
             // When polling, the PTT query is queued from the acknowledge callback, so it follows
             // each frequency change.
@@ -233,10 +223,8 @@ namespace FHR.RadioControls
 
         private void PTTQueryCallback(object state)
         {
-            byte[] frame;
-
             byte[] cmd = new byte[] { 0x1C, 0x00 };
-            frame = FrameMessage(cmd, new byte[0]);
+            byte[] frame = FrameMessage(cmd, new byte[0]);
 
             TransmitMessage(frame, new FrameMatcher<byte>(responsePTT, CIVPTTTransition));
         }
