@@ -83,8 +83,7 @@ namespace FHR.RadioControls
                 ((baudRate <= 4800) ? StopBits.Two : StopBits.One));
 
             port.Encoding = Encoding.GetEncoding("Latin1");
-            port.RtsEnable = true;
-            
+
             port.DataReceived += this.RXHandler;
             // Pin-change events are only hooked when PTT is not read from status frames.
             if (txMethod != RadioControl.TXDetectMethod.PollStatus)
