@@ -168,17 +168,17 @@ namespace FHR.RadioControls
 
         protected override bool PTTTransition(byte[] data)
         {
-            int rb;
+            int consumed;
             byte[] resid = data;
             // Loops so that several frames in one read are all consumed. Only the last frame's PTT
             // value survives.
-            while (responseMatcher.Match(resid, out rb))
+            while (responseMatcher.Match(resid, out consumed))
             {
                 responseMatcher = new FrameMatcher<byte>(responsePTT, new FrameMatcher<byte>.FrameMatcherCallback(this.PTTFrameMatcherCallback));
-                // rb counts the bytes consumed through the end of the frame. Bytes after that are
+                // consumed counts the bytes through the end of the frame. Bytes after that are
                 // matched again from position zero.
-                byte[] next = new byte[resid.Length - rb];
-                Array.Copy(resid, rb, next, 0, next.Length);
+                byte[] next = new byte[resid.Length - consumed];
+                Array.Copy(resid, consumed, next, 0, next.Length);
                 resid = next;
             }
 

@@ -56,11 +56,11 @@ namespace FHR.Sequences
                     hash = new SHA512Managed();
                     break;
                 default:
-                    // The key is encoded as ASCII, so characters outside ASCII become '?' and
-                    // distinct keys can collide.
                     throw new ArgumentOutOfRangeException("Unsupported hash function specified");
             }
 
+            // The key is encoded as ASCII, so characters outside ASCII become '?' and distinct keys
+            // can collide.
             this.key = Encoding.ASCII.GetBytes(key);
 
             for (ulong i = 0; i < length; i++)
@@ -74,10 +74,10 @@ namespace FHR.Sequences
         /// </summary>
         private ulong IndexToFrequency(ulong index)
         {
-            byte[] vindexB = BitConverter.GetBytes(index);
-            byte[] input = new byte[vindexB.Length + key.Length];
-            Array.Copy(vindexB, input, vindexB.Length);
-            Array.Copy(key, 0, input, vindexB.Length, key.Length);
+            byte[] indexBytes = BitConverter.GetBytes(index);
+            byte[] input = new byte[indexBytes.Length + key.Length];
+            Array.Copy(indexBytes, input, indexBytes.Length);
+            Array.Copy(key, 0, input, indexBytes.Length, key.Length);
             // The hash instance keeps state while it hashes, so calls from two threads take turns.
             byte[] digest;
             Monitor.Enter(hash);
