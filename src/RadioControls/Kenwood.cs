@@ -139,7 +139,7 @@ namespace FHR.RadioControls
             byte[] freq = EncodeFrequency(freqHz);
             byte[] buffer;
 
-            // In frame mode, an "IF;" query follows every retune, so the rig sends a status frame
+            // When polling, an "IF;" query follows every retune, so the rig sends a status frame
             // that updates PTT on each hop.
             if (TXDMethod == TXDetectMethod.PollStatus)
             {
