@@ -61,8 +61,8 @@ namespace FHR.Tests
                 }
                 Assert.NotEqual(run, otherRun);
 
-                // The interlocked index lets several threads share one sequence: two call the indexer
-                // at once.
+                // Two threads call the indexer of one sequence at once, so they share its hash
+                // instance.
                 ulong[] parallel = new ulong[20000];
                 Task odd = Task.Factory.StartNew(() =>
                 {
